@@ -7,6 +7,7 @@ using Ixnevia.Troubleshooter.Plugin.Event;
 using Ixnevia.Troubleshooter.Plugin.Services;
 using Ixnevia.Troubleshooter.Services;
 using Ixnevia.Troubleshooter.Services.FileSystem;
+using RegistryHelper = Ixnevia.Troubleshooter.Services.RegistryHelper;
 
 namespace Ixnevia.Troubleshooter.Plugin.InstallationIntegrity
 {
