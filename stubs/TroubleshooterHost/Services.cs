@@ -145,14 +145,15 @@ namespace TroubleshooterHost
     /// </summary>
     public class SetupRunnerService : ISetupRunnerService
     {
-        private static string Release => Path.Combine(HostServiceProvider.HostFolder, "Ixnevia.exe");
+        private static void Install(string folder) =>
+            File.Copy(Path.Combine(HostServiceProvider.HostFolder, "Ixnevia.exe"), Path.Combine(folder, "Ixnevia.exe"), true);
 
         public Task<int> RunSetup(string folder) => Task.Run(() =>
         {
             var onDisk = HostServiceProvider.OnDisk(folder);
             if (onDisk == null || !Directory.Exists(onDisk))
                 return 1;
-            File.Copy(Release, Path.Combine(onDisk, "Ixnevia.exe"), true);
+            Install(onDisk);
             return 0;
         });
 
@@ -164,7 +165,7 @@ namespace TroubleshooterHost
                 return Tuple.Create(false, "Ixnevia install folder unknown");
             Directory.CreateDirectory(onDisk);
             progress?.Invoke(plugin, new TestProgressEventArgs(60, "Installing Ixnevia", "Fix"));
-            File.Copy(Release, Path.Combine(onDisk, "Ixnevia.exe"), true);
+            Install(onDisk);
             return Tuple.Create(true, "Ixnevia downloaded and installed successfully");
         });
     }
