@@ -76,7 +76,7 @@ namespace Ixnevia.Troubleshooter.Tests
             var output = _output.ToString();
             var install = output.IndexOf("Registry Install Directory: Test failed: Issues Detected!");
             var fix = output.IndexOf("Registry Install Directory: Fix failed: Unable to resolve issue");
-            var signature = output.IndexOf("Ixnevia Resources Integrity: Test passed: Ixnevia installation not found");
+            var signature = output.IndexOf("Ixnevia Resources Integrity: Test failed: Ixnevia installation not found");
             var run = output.IndexOf("Run Ixnevia: Test failed: Issues Detected!");
             Assert.True(install >= 0 && install < fix && fix < signature && signature < run, output);
             Assert.Contains("400020 Registry-Install-Directory.VerifyOWinstallLocation", output);
@@ -137,14 +137,15 @@ namespace Ixnevia.Troubleshooter.Tests
         [Fact]
         public async Task Signature_test_reports_broken_and_missing_files()
         {
-            Assert.True((await new OWSignitureVerifier(_provider).RunTestAsync()).Passed);
+            var plugin = new OWSignitureVerifier(_provider);
+            Assert.True((await plugin.RunTestAsync()).Passed);
 
             Tamper();
-            Assert.False((await new OWSignitureVerifier(_provider).RunTestAsync()).Passed);
+            Assert.False((await plugin.RunTestAsync()).Passed);
             Assert.Contains("400034 Ixnevia_exe", _output.ToString());
 
             File.Delete(_client);
-            Assert.False((await new OWSignitureVerifier(_provider).RunTestAsync()).Passed);
+            Assert.False((await plugin.RunTestAsync()).Passed);
             Assert.Contains("400035 Ixnevia_exe", _output.ToString());
         }
 

@@ -155,12 +155,12 @@ namespace Ixnevia.Troubleshooter.Plugin.InstallationIntegrity
                 }
 
                 var installPathInfo = new DirectoryInfo(installPath);
-                // The match needs the registry value to end in a backslash and to have the same
-                // case, because this is an ordinal comparison against a directory name with one
-                // backslash appended. Example: C:\Games\Ixnevia\Ixnevia.exe gives
+                // The match needs the registry value to end in a backslash, the form that the fix
+                // writes, as the directory name is compared with one backslash appended; case is
+                // ignored, as in Windows paths. Example: C:\Games\Ixnevia\Ixnevia.exe gives
                 // "C:\Games\Ixnevia\", and a registry value of "C:\Games\Ixnevia" reports a
                 // mismatch.
-                if (owExecutable.DirectoryName + "\\" != installPathInfo.FullName)
+                if (!string.Equals(owExecutable.DirectoryName + "\\", installPathInfo.FullName, StringComparison.OrdinalIgnoreCase))
                 {
                     string resultMessage = "Ixnevia launched from alternative location";
                     testResult = new TestResult(false, resultMessage);
@@ -227,6 +227,7 @@ namespace Ixnevia.Troubleshooter.Plugin.InstallationIntegrity
             // install path.
             try { return key.GetValue("InstallFolder") as string; }
             catch { return null; }
+            finally { key.Dispose(); }
         }
 
         private async Task<bool> SetIxneviaInstallPathInRegistry(string path)
@@ -246,6 +247,7 @@ namespace Ixnevia.Troubleshooter.Plugin.InstallationIntegrity
                 _logger.Error($"{"Unable to resolve issue"} - {Name} - {e} ");
                 return false;
             }
+            finally { key.Dispose(); }
 
             return true;
         }

@@ -156,7 +156,8 @@ namespace Ixnevia.Troubleshooter.Plugin.PelreVik
 
             // Null when neither key opens or the value is absent; the caller treats null as not
             // installed.
-            return localKey?.GetValue(valueName)?.ToString();
+            using (localKey)
+                return localKey?.GetValue(valueName)?.ToString();
         }
 
         private static ProcessStartInfo getClientProcessStartInfo(string owInstalledDir)

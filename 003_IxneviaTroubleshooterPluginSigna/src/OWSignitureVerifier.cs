@@ -28,8 +28,8 @@ namespace Ixnevia.Troubleshooter.Plugin.SignatureTester
         private readonly ISigintureHelperService _signitureHelper;
         readonly ArrayList OwDirectories = new ArrayList();
         /// <summary>
-        /// Starts with every expected name; a name is removed once found in any directory, so only
-        /// names absent from all directories are reported.
+        /// Refilled with every expected name at each test run; a name is removed once found in any
+        /// directory, so only names absent from all directories are reported.
         /// </summary>
         private List<string> _missingFiles = new List<string>();
         public string Name => "Ixnevia Resources Integrity";
@@ -119,11 +119,12 @@ namespace Ixnevia.Troubleshooter.Plugin.SignatureTester
                         message = "Ixnevia installation not found";
                         _logger.Error("Ixnevia is not installed! ");
                         TestProgressChanged?.Invoke(this, new TestProgressEventArgs(100, message, "Test"));
-                        ret = new TestResult(returnTest, message);
+                        ret = new TestResult(false, message);
                         TestCompleted?.Invoke(this, new TestCompletedEventArgs(ret));
                         return ret;
 
                     }
+                    LoadFileNamesToList();
                     await SetIxneviaDirectories();
                     int directoriesCount = OwDirectories.Count;
                     foreach (string dir in OwDirectories)
@@ -166,7 +167,8 @@ namespace Ixnevia.Troubleshooter.Plugin.SignatureTester
                 catch (Exception e)
                 {
                     SentryReporter.Instance.Capture(e);
-                    ret = new TestResult(false, "Issues Detected!");
+                    message = "Issues Detected!";
+                    ret = new TestResult(false, message);
                     _logger.Error($"{"Error while performing check"} - {Name} - {e} ");
                     TrackException(nameof(RunTestAsync), this);
 
@@ -204,8 +206,6 @@ namespace Ixnevia.Troubleshooter.Plugin.SignatureTester
                     String filePath = ixneViaPath + file;
                     if (await _fileSystemService.ExistsAsync(new System.IO.FileInfo(filePath)))
                     {
-                        // The list is filled only in the constructor, so a name removed here stays
-                        // removed for later runs on the same instance.
                         _missingFiles.Remove(file);
                         if (!await IsFileSigned(filePath))
                         {
@@ -279,8 +279,8 @@ namespace Ixnevia.Troubleshooter.Plugin.SignatureTester
         {
             // The 32-bit view under Wow6432Node is tried first, and the native key only when that
             // one cannot be opened.
-            var registryKey = await _registryService.LocalMachineOpenKey(@"SOFTWARE\Wow6432Node\Ixnevia", false) ?? await _registryService.LocalMachineOpenKey(@"SOFTWARE\Ixnevia", false);
-            return registryKey?.GetValue(ValueName)?.ToString();
+            using (var registryKey = await _registryService.LocalMachineOpenKey(@"SOFTWARE\Wow6432Node\Ixnevia", false) ?? await _registryService.LocalMachineOpenKey(@"SOFTWARE\Ixnevia", false))
+                return registryKey?.GetValue(ValueName)?.ToString();
         }
         private void TrackException(string component, ITroubleshooterPlugin sender)
         {
@@ -291,6 +291,7 @@ namespace Ixnevia.Troubleshooter.Plugin.SignatureTester
         }
         private void LoadFileNamesToList()
         {
+            _missingFiles.Clear();
             foreach (string file in Constants.FileNames)
             {
                 _missingFiles.Add(file);
