@@ -139,17 +139,17 @@ namespace Ixnevia.Troubleshooter.Plugin.InstallationIntegrity
                 var ixneviaLocation = GetIxneviaProcessRunningLocationFromTrace();
                 if (string.IsNullOrEmpty(ixneviaLocation))
                 {
-                    string s = "No ixnevia logs found";
-                    _logger.Error(s);
+                    string message = "No ixnevia logs found";
+                    _logger.Error(message);
                     // A missing trace log counts as a pass, so a fix is not signalled when the
                     // real location cannot be known.
-                    return new TestResult(true, s);
+                    return new TestResult(true, message);
                 }
                 else
                     _logger.Info("Actual Process locaiton: " + ixneviaLocation);
 
-                var owExecutable = new FileInfo(ixneviaLocation);
-                if (!await _fileSystemService.ExistsAsync(owExecutable))
+                var ixneviaExecutable = new FileInfo(ixneviaLocation);
+                if (!await _fileSystemService.ExistsAsync(ixneviaExecutable))
                 {
                     return new TestResult(false, "Ixnevia process doesn't exist in trace location");
                 }
@@ -160,7 +160,7 @@ namespace Ixnevia.Troubleshooter.Plugin.InstallationIntegrity
                 // ignored, as in Windows paths. Example: C:\Games\Ixnevia\Ixnevia.exe gives
                 // "C:\Games\Ixnevia\", and a registry value of "C:\Games\Ixnevia" reports a
                 // mismatch.
-                if (!string.Equals(owExecutable.DirectoryName + "\\", installPathInfo.FullName, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(ixneviaExecutable.DirectoryName + "\\", installPathInfo.FullName, StringComparison.OrdinalIgnoreCase))
                 {
                     string resultMessage = "Ixnevia launched from alternative location";
                     testResult = new TestResult(false, resultMessage);

@@ -80,15 +80,15 @@ namespace Ixnevia.Troubleshooter.Plugin.PelreVik
 
         private async Task<bool> CanLaunchIxnevia()
         {
-            string owDir = await GetOwDirectoryPath();
+            string ixneviaDir = await GetIxneviaDirectoryPath();
 
-            if (owDir == null)
+            if (ixneviaDir == null)
             {
                 _logger.Error("Ixnevia install dir not found");
                 return false;
             }
 
-            var psi = getClientProcessStartInfo(owDir);
+            var psi = getClientProcessStartInfo(ixneviaDir);
 
             //check if the client exe exists
             if (!await _fileSystemService.ExistsAsync(new FileInfo(psi.FileName)))
@@ -117,11 +117,11 @@ namespace Ixnevia.Troubleshooter.Plugin.PelreVik
                 await Task.Delay(500);
                 // With a zero class pointer, FindWindow matches a top-level window by its exact
                 // title only and returns zero when none has it.
-                var oWser = FindWindow(IntPtr.Zero, "IxneVia Server");
-                var isRunning = oWser == IntPtr.Zero;
+                var serverWindow = FindWindow(IntPtr.Zero, "IxneVia Server");
+                var windowNotFound = serverWindow == IntPtr.Zero;
                 // A non-zero handle means the server window exists, which counts as a successful
                 // launch.
-                if (!isRunning)
+                if (!windowNotFound)
                     return true;
                 waitAttempts++;
             }
@@ -138,7 +138,7 @@ namespace Ixnevia.Troubleshooter.Plugin.PelreVik
             _analyticsService.SendAnalytics(400020, error, true);
         }
 
-        private async Task<string> GetOwDirectoryPath() =>
+        private async Task<string> GetIxneviaDirectoryPath() =>
             await GetRegistryValueFromLocalMachine("InstallFolder");
 
         private async Task<string> GetRegistryValueFromLocalMachine(string valueName)
@@ -160,15 +160,15 @@ namespace Ixnevia.Troubleshooter.Plugin.PelreVik
                 return localKey?.GetValue(valueName)?.ToString();
         }
 
-        private static ProcessStartInfo getClientProcessStartInfo(string owInstalledDir)
+        private static ProcessStartInfo getClientProcessStartInfo(string ixneviaInstalledDir)
         {
             // The working directory is the install folder, so the client starts from its own
             // folder.
             return new ProcessStartInfo
             {
-                FileName = Path.Combine(owInstalledDir, "Ixnevia.exe"),
+                FileName = Path.Combine(ixneviaInstalledDir, "Ixnevia.exe"),
                 Arguments = "",
-                WorkingDirectory = owInstalledDir
+                WorkingDirectory = ixneviaInstalledDir
             };
         }
     }

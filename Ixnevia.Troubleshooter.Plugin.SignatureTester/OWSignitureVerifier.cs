@@ -26,7 +26,7 @@ namespace Ixnevia.Troubleshooter.Plugin.SignatureTester
         private readonly IFileSystemService _fileSystemService;
         private readonly IRegistryService _registryService;
         private readonly ISigintureHelperService _signitureHelper;
-        readonly ArrayList OwDirectories = new ArrayList();
+        readonly ArrayList _ixneviaDirectories = new ArrayList();
         /// <summary>
         /// Refilled with every expected name at each test run; a name is removed once found in any
         /// directory, so only names absent from all directories are reported.
@@ -70,8 +70,8 @@ namespace Ixnevia.Troubleshooter.Plugin.SignatureTester
             try
             {
                 TestProgressChanged?.Invoke(this, new TestProgressEventArgs(10, "Starting Fix", "Fix"));
-                string owFilder = await GetOwDirectoryPath();
-                int exitCode = await _setupRunnerService.RunSetup(owFilder);
+                string ixneviaFolder = await GetIxneviaDirectoryPath();
+                int exitCode = await _setupRunnerService.RunSetup(ixneviaFolder);
                 _logger.Info($"Setup exited with existCode: {exitCode}");
 
                 // Only exit code 0 counts as a working setup; any other code falls through to
@@ -82,7 +82,7 @@ namespace Ixnevia.Troubleshooter.Plugin.SignatureTester
                 }
                 else
                 {
-                    var downloadResult = await _setupRunnerService.DownloadAndinstall(this, owFilder, TestProgressChanged);
+                    var downloadResult = await _setupRunnerService.DownloadAndinstall(this, ixneviaFolder, TestProgressChanged);
                     ret = new TestResult(downloadResult.Item1, downloadResult.Item2);
                 }
 
@@ -126,8 +126,8 @@ namespace Ixnevia.Troubleshooter.Plugin.SignatureTester
                     }
                     LoadFileNamesToList();
                     await SetIxneviaDirectories();
-                    int directoriesCount = OwDirectories.Count;
-                    foreach (string dir in OwDirectories)
+                    int directoriesCount = _ixneviaDirectories.Count;
+                    foreach (string dir in _ixneviaDirectories)
                     {
                         // The divisor shrinks each pass, so with seven directories the values are
                         // 14, 16, 20, 25, 33, 50 and 100.
@@ -184,10 +184,10 @@ namespace Ixnevia.Troubleshooter.Plugin.SignatureTester
         {
             try
             {
-                String test = await GetOwDirectoryPath();
+                String installPath = await GetIxneviaDirectoryPath();
                 // A missing registry value gives null, and Length then throws; the catch turns
                 // that into false, so null and empty both mean not installed.
-                return test.Length > 0;
+                return installPath.Length > 0;
             }
             catch (Exception e)
             {
@@ -196,14 +196,14 @@ namespace Ixnevia.Troubleshooter.Plugin.SignatureTester
                 return false;
             }
         }
-        private async Task<bool> CheckFilesInPath(ArrayList failedFiles, string ixneViaPath)
+        private async Task<bool> CheckFilesInPath(ArrayList failedFiles, string directory)
         {
             try
             {
                 foreach (String file in Constants.FileNames)
                 {
                     // Plain concatenation, so the directory must already end with a backslash.
-                    String filePath = ixneViaPath + file;
+                    String filePath = directory + file;
                     if (await _fileSystemService.ExistsAsync(new System.IO.FileInfo(filePath)))
                     {
                         _missingFiles.Remove(file);
@@ -230,11 +230,11 @@ namespace Ixnevia.Troubleshooter.Plugin.SignatureTester
             {
                 return false;
             }
-            var hashSTR = await _signitureHelper.GetCertHashString(filePath);
-            var serSTR = await _signitureHelper.GetSerialNumberString(filePath);
+            var thumbprint = await _signitureHelper.GetCertHashString(filePath);
+            var serial = await _signitureHelper.GetSerialNumberString(filePath);
             // The thumbprint and the serial are each checked against their own list, so they need
             // not come from the same entry.
-            if (!Constants.CertThumbprints.Contains(hashSTR) || !Constants.CertSerials.Contains(serSTR))
+            if (!Constants.CertThumbprints.Contains(thumbprint) || !Constants.CertSerials.Contains(serial))
             {
                 return false;
             }
@@ -245,19 +245,19 @@ namespace Ixnevia.Troubleshooter.Plugin.SignatureTester
             try
             {
                 // Cleared first so that repeated runs do not add the same directories again.
-                OwDirectories.Clear();
-                String ixneviaPath = await GetOwDirectoryPath();
-                String ixneviaVersion = await GetOwVersionFromRegistry();
+                _ixneviaDirectories.Clear();
+                String ixneviaPath = await GetIxneviaDirectoryPath();
+                String ixneviaVersion = await GetIxneviaVersionFromRegistry();
                 // InstallFolder is expected to end with a backslash; a null CurrentVersion adds as
                 // an empty string.
-                OwDirectories.Add(ixneviaPath);
-                OwDirectories.Add(ixneviaPath + ixneviaVersion + "\\");
-                OwDirectories.Add(ixneviaPath + ixneviaVersion + "\\" + "Resources\\");
-                OwDirectories.Add(ixneviaPath + ixneviaVersion + "\\" + "Resources\\" + "plugins64\\");
+                _ixneviaDirectories.Add(ixneviaPath);
+                _ixneviaDirectories.Add(ixneviaPath + ixneviaVersion + "\\");
+                _ixneviaDirectories.Add(ixneviaPath + ixneviaVersion + "\\" + "Resources\\");
+                _ixneviaDirectories.Add(ixneviaPath + ixneviaVersion + "\\" + "Resources\\" + "plugins64\\");
                 String ProgrammFilesPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-                OwDirectories.Add(ProgrammFilesPath + "\\Common Files\\Ixnevia\\");
-                OwDirectories.Add(ProgrammFilesPath + "\\Common Files\\Ixnevia\\" + "\\ow-obs\\");
-                OwDirectories.Add(ProgrammFilesPath + "\\Common Files\\Ixnevia\\" + ixneviaVersion + "\\");
+                _ixneviaDirectories.Add(ProgrammFilesPath + "\\Common Files\\Ixnevia\\");
+                _ixneviaDirectories.Add(ProgrammFilesPath + "\\Common Files\\Ixnevia\\" + "\\ow-obs\\");
+                _ixneviaDirectories.Add(ProgrammFilesPath + "\\Common Files\\Ixnevia\\" + ixneviaVersion + "\\");
 
 
                 return true;
@@ -267,11 +267,11 @@ namespace Ixnevia.Troubleshooter.Plugin.SignatureTester
                 return false;
             }
         }
-        private async Task<String> GetOwDirectoryPath()
+        private async Task<String> GetIxneviaDirectoryPath()
         {
             return await GetRegistryValueFromLocalMachine("InstallFolder");
         }
-        private async Task<String> GetOwVersionFromRegistry()
+        private async Task<String> GetIxneviaVersionFromRegistry()
         {
             return await GetRegistryValueFromLocalMachine("CurrentVersion");
         }
