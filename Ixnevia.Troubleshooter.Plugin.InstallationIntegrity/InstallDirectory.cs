@@ -89,7 +89,7 @@ namespace Ixnevia.Troubleshooter.Plugin.InstallationIntegrity
             {
                 SentryReporter.Instance.Capture(e);
                 testResult = new TestResult(false, "Unable to resolve issue");
-                _logger.Error($"{"Unable to resolve issue"} - {Name} - {e} ");
+                _logger.Error($"Unable to resolve issue - {Name} - {e} ");
                 TrackException("RunFixAsync", this);
             }
 
@@ -175,7 +175,7 @@ namespace Ixnevia.Troubleshooter.Plugin.InstallationIntegrity
             {
                 SentryReporter.Instance.Capture(e);
                 testResult = new TestResult(false, "Issues Detected!");
-                _logger.Error($"{"Error while performing check"} - {Name} - {e} ");
+                _logger.Error($"Error while performing check - {Name} - {e} ");
                 TrackException("VerifyOWinstallLocation", this);
             }
 
@@ -244,7 +244,7 @@ namespace Ixnevia.Troubleshooter.Plugin.InstallationIntegrity
             catch (Exception e)
             {
                 SentryReporter.Instance.Capture(e);
-                _logger.Error($"{"Unable to resolve issue"} - {Name} - {e} ");
+                _logger.Error($"Unable to resolve issue - {Name} - {e} ");
                 return false;
             }
             finally { key.Dispose(); }
@@ -254,7 +254,6 @@ namespace Ixnevia.Troubleshooter.Plugin.InstallationIntegrity
 
         private async Task<RegistryKey> GetIxneviaLocalMachineRegistryKey(bool writable = false)
         {
-            RegistryKey ixneviaLocalMachineKey = null;
             try
             {
                 // The Wow6432Node view is tried first; SOFTWARE\Ixnevia is opened only when that
@@ -265,14 +264,11 @@ namespace Ixnevia.Troubleshooter.Plugin.InstallationIntegrity
                     local = await _registryService
                 .LocalMachineOpenKey(@"SOFTWARE\Ixnevia", writable);
                 }
-                ixneviaLocalMachineKey = local;
-
-                return ixneviaLocalMachineKey;
+                return local;
             }
             catch (Exception e)
             {
                 SentryReporter.Instance.Capture(e);
-                ixneviaLocalMachineKey?.Dispose();
                 return null;
             }
         }

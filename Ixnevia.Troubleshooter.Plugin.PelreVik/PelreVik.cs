@@ -30,9 +30,9 @@ namespace Ixnevia.Troubleshooter.Plugin.PelreVik
         [DllImport("user32.dll", EntryPoint = "SendMessage", SetLastError = true)]
         public static extern IntPtr SendMessage(IntPtr hWnd, uint Msg, IntPtr wparam, IntPtr lparam);
 
-        public string Name => $"Run Ixnevia";
+        public string Name => "Run Ixnevia";
 
-        public string Description => $"Checking if Ixnevia can run";
+        public string Description => "Checking if Ixnevia can run";
 
         public OrderPreference OrderPreference => OrderPreference.FirstPreference;
 
@@ -126,7 +126,7 @@ namespace Ixnevia.Troubleshooter.Plugin.PelreVik
                 waitAttempts++;
             }
 
-            _logger.Error($"Launching Ixnevia.exe seemed to have failed (we waited for 10 seconds).  We will show the full installation");
+            _logger.Error("Launching Ixnevia.exe seemed to have failed (we waited for 10 seconds).  We will show the full installation");
             return false;
         }
 

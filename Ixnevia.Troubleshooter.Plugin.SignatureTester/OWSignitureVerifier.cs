@@ -91,7 +91,7 @@ namespace Ixnevia.Troubleshooter.Plugin.SignatureTester
             {
                 SentryReporter.Instance.Capture(e);
                 ret = new TestResult(false, "Unable to resolve issue");
-                _logger.Error($"{"Unable to resolve issue"} - {Name} - {e} ");
+                _logger.Error($"Unable to resolve issue - {Name} - {e} ");
                 TrackException(nameof(RunFixAsync), this);
             }
             TestProgressChanged?.Invoke(this, new TestProgressEventArgs(100, "Fix complete", "Fix"));
@@ -169,7 +169,7 @@ namespace Ixnevia.Troubleshooter.Plugin.SignatureTester
                     SentryReporter.Instance.Capture(e);
                     message = "Issues Detected!";
                     ret = new TestResult(false, message);
-                    _logger.Error($"{"Error while performing check"} - {Name} - {e} ");
+                    _logger.Error($"Error while performing check - {Name} - {e} ");
                     TrackException(nameof(RunTestAsync), this);
 
                 }
