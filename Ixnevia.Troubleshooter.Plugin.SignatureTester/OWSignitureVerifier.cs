@@ -57,7 +57,6 @@ namespace Ixnevia.Troubleshooter.Plugin.SignatureTester
             _fileSystemService = serviceResovler?.Resolve<IFileSystemService>();
             _registryService = serviceResovler?.Resolve<IRegistryService>();
             _signitureHelper = serviceResovler?.Resolve<ISigintureHelperService>();
-            LoadFileNamesToList();
         }
 
         /// <summary>
